@@ -15,6 +15,43 @@ public sealed class AdditionalSignals
     public string ConfigurationHash { get; }
     public string Mode { get; }
     public int RuleCount { get => rules.Length; }
+    public AdditionalSignals(byte[] configuration, byte[] matchingCatalog)
+    {
+        if (configuration.Length > MaximumBytes) throw new InvalidDataException("Additional signal configuration is too large.");
+        AdditionalSignalConfiguration file;
+        SelectionListCatalog catalog;
+        try
+        {
+            file = JsonSerializer.Deserialize<AdditionalSignalConfiguration>(configuration, JsonOptions)!;
+            catalog = JsonSerializer.Deserialize<SelectionListCatalog>(matchingCatalog, ModelJson.Options)!;
+        }
+        catch (JsonException ex) { throw new InvalidDataException("INVALID_ADDITIONAL_SIGNALS: " + ex.Message, ex); }
+        if (file is null || catalog is null || file.Schema != 1 || file.Mode is not ("rerank" or "shadow"))
+            throw new InvalidDataException("INVALID_ADDITIONAL_SIGNALS");
+        ConfigurationHash = ModelJson.Hash(configuration);
+        Mode = file.Mode;
+        var processes = catalog.Processes.Select(p => p.ProcessKey).ToHashSet(StringComparer.Ordinal);
+        var ids = new HashSet<string>(StringComparer.Ordinal);
+        rules = file.Rules.Select(rule =>
+        {
+            var lookup = rule.Detector?.Kind == "fieldLookup";
+            // Field lookups credit the processes of the code found; the other detectors credit the
+            // rule's own process keys.
+            var targets = (lookup ? rule.Detector!.Entries.SelectMany(e => e.ProcessKeys) : rule.ProcessKeys).Distinct(StringComparer.Ordinal).ToArray();
+            if (string.IsNullOrWhiteSpace(rule.Id) || !ids.Add(rule.Id) || string.IsNullOrWhiteSpace(rule.Category) ||
+                rule.Effect is not ("support" or "oppose") || !double.IsFinite(rule.Weight) || rule.Weight <= 0 ||
+                rule.Pages.Any(p => p < 1) || rule.MaximumSpan <= 0 || rule.ContextRadius < 0 ||
+                rule.Detector?.Kind is not ("phrases" or "patterns" or "fieldLookup") ||
+                rule.MinimumDistinctMatches < 1 || rule.MinimumDistinctMatches > rule.Detector.Values.Length ||
+                lookup && rule.Detector.Entries.Length == 0 || targets.Length == 0 ||
+                rule.ProcessKeys.Concat(targets).Any(k => !processes.Contains(k)))
+                throw new InvalidDataException("INVALID_ADDITIONAL_SIGNAL_RULE: " + rule.Id);
+            return new Compiled(rule, targets,
+                rule.Detector.Values.Select(rule.Detector.Kind == "phrases" ? Phrase : (Func<string, Regex>)Pattern).ToArray(),
+                rule.RequiredContext.Select(Pattern).ToArray(), rule.ExcludedContext.Select(Pattern).ToArray(),
+                lookup ? rule.Detector.Entries.Select(e => (Pattern(e.Code), e.ProcessKeys.Distinct(StringComparer.Ordinal).ToArray())).ToArray() : []);
+        }).ToArray();
+    }
     /// <summary>
     /// NFKC folding runs before lowercasing, and every whitespace run becomes one space, so offsets
     /// and spans refer to this normalized text, not the original.

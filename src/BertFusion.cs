@@ -5,6 +5,24 @@ using System.Text.Json;
 
 namespace ObroVex;
 
+public static class BertFusion
+{
+    public static void ValidateLabels(string[] labels)
+    {
+        if (labels is null || labels.Length == 0 || labels.Any(string.IsNullOrWhiteSpace) ||
+            labels.Distinct(StringComparer.Ordinal).Count() != labels.Length) throw new InvalidDataException("INVALID_BERT_FUSION_LABELS");
+    }
+
+    /// <summary>
+    /// The active labels may be empty; each must be one of the labels, once.
+    /// </summary>
+    public static void ValidateCoverage(string[] labels, string[] activeLabels)
+    {
+        if (activeLabels is null || activeLabels.Any(label => !labels.Contains(label, StringComparer.Ordinal)) ||
+            activeLabels.Distinct(StringComparer.Ordinal).Count() != activeLabels.Length) throw new InvalidDataException("INVALID_BERT_FUSION_COVERAGE");
+    }
+}
+
 public sealed record BertFusionRecipe(double BertWeight, double RankConstant = 60)
 {
     public const string Algorithm = "svm-bert-covered-top3-rank-v2";

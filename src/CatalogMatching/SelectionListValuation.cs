@@ -40,3 +40,19 @@ public sealed class SelectionListTopThreeValuation
     /// </summary>
     public IReadOnlyList<string> RuleIds { get; init; } = Array.Empty<string>();
 }
+
+public enum SelectionListValuationStatus
+{
+}
+
+public enum SelectionListValuationRule
+{
+}
+
+public enum SelectionListSubprocessStatus
+{
+}
+
+public enum SelectionListTopThreeValuationStatus
+{
+}
