@@ -20,7 +20,7 @@ public class CatalogMatchingTests
         Process("billing", [Signal("number", "invoice number", 3, "doc"), Signal("due", "amount due", 2), Signal("inbound", "inbound", 1)],
             [Signal("credit", "credit note", 2)], ["doc"], "Invoice approval", "Invoice dispute"),
         Process("contracts", [Signal("contract", "contract", 2), Signal("art", "art", 1)]),
-        Process("service", [Signal("complaint", "complaint", 1)]));
+        Process("service", [Signal("complaint", "complaint", 1)], null, null, "Refund request"));
 
     static Dictionary<int, string> Pages(params string[] pages) => pages.Select((text, i) => (i, text)).ToDictionary(p => p.i + 1, p => p.text);
 
@@ -44,7 +44,7 @@ public class CatalogMatchingTests
     {
         var matcher = new ModelCatalogMatcher(Sample);
 
-        Assert.DoesNotContain(matcher.Match(Pages("a party of artists")).Candidates, c => c.Label == "contracts");
+        Assert.DoesNotContain(matcher.Match(Pages("a smart party of artists")).Candidates, c => c.Label == "contracts");
         Assert.Contains(matcher.Match(Pages("modern art, here")).Candidates, c => c.Label == "contracts");
     }
 
@@ -79,6 +79,7 @@ public class CatalogMatchingTests
         Assert.Equal(new WorkProcessSuggestion("billing-0", "R0", "Invoice approval"), resolved.Candidates.Single());
         Assert.Equal("Ambiguous", matcher.Recognize("billing", Pages("invoice approval", "invoice dispute")).Status);
         Assert.Equal("InsufficientEvidence", matcher.Recognize("billing", Pages("invoice approvals")).Status);
+        Assert.Equal("InsufficientEvidence", matcher.Recognize("service", Pages("a refund")).Status);
         Assert.Equal("InsufficientEvidence", matcher.Recognize("unknown", Pages("invoice approval")).Status);
         Assert.Equal("NotConfigured", matcher.Recognize("contracts", Pages("invoice approval")).Status);
     }
