@@ -42,7 +42,7 @@ public sealed class SelectionListMatcher
     readonly SelectionListCatalog catalog;
     readonly Func<string, string> normalize;
     readonly Dictionary<SelectionListSignal, Regex> phrases = new();
-    readonly Dictionary<string, int> phraseProcesses = new(StringComparer.Ordinal);
+    readonly HashSet<SelectionListSignal> unique = new();
 
     /// <summary>
     /// A null normalizer uses NormalizeForMatch with the catalog's normalization.
@@ -51,14 +51,12 @@ public sealed class SelectionListMatcher
     {
         this.catalog = catalog;
         this.normalize = normalize ?? (text => NormalizeForMatch(text, catalog.Normalization));
-        foreach (var process in catalog.Processes)
-        {
-            var signals = process.Enrichment.PositiveSignals.Concat(process.Enrichment.NegativeSignals).ToArray();
-            foreach (var signal in signals) phrases[signal] = WholePhrase(this.normalize(signal.Phrase));
-            // Counts the processes that carry each phrase, so a phrase of one process alone is unique.
-            foreach (var phrase in signals.Select(s => this.normalize(s.Phrase)).Distinct(StringComparer.Ordinal))
-                phraseProcesses[phrase] = phraseProcesses.GetValueOrDefault(phrase) + 1;
-        }
+        var signals = catalog.Processes.SelectMany(p => p.Enrichment.PositiveSignals.Concat(p.Enrichment.NegativeSignals)
+            .Select(s => (Process: p, Signal: s, Phrase: this.normalize(s.Phrase)))).ToArray();
+        foreach (var signal in signals) phrases[signal.Signal] = WholePhrase(signal.Phrase);
+        // A signal is unique when no other process carries its phrase.
+        unique.UnionWith(signals.GroupBy(s => s.Phrase, StringComparer.Ordinal)
+            .Where(g => g.Select(s => s.Process).Distinct().Count() == 1).SelectMany(g => g.Select(s => s.Signal)));
     }
 
     /// <summary>
@@ -120,7 +118,7 @@ public sealed class SelectionListMatcher
             Process = process,
             RuleRawScore = Math.Max(0, evidence.Sum(e => e.Contribution)),
             RuleDistinctPositiveSignals = positive.Length,
-            RuleUniquePositiveSignals = positive.Count(s => phraseProcesses[normalize(s.Phrase)] == 1),
+            RuleUniquePositiveSignals = positive.Count(unique.Contains),
             ContentPositiveSignals = found.Where(f => ContentChannels.Contains(f.Channel)).Select(f => f.Signal).Distinct().Count(),
             RequiredSignalGroupsPresent = process.Enrichment.RequiredSignalGroups.Count(groups.Contains),
             MatchedGroups = groups,
