@@ -34,7 +34,7 @@ public sealed record ModelPrediction
     /// <summary>
     /// Diagnostics are left out of JSON output and carry the raw SVM, hybrid and catalog details.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore] public ModelPredictionDiagnostic? Diagnostics { get; set; }
+    [System.Text.Json.Serialization.JsonIgnore] public ModelPredictionDiagnostic? Diagnostics { get; init; }
 
     /// <summary>
     /// Deconstruction yields only the nine constructor values. Method, ScoreLabels and Diagnostics
@@ -61,5 +61,5 @@ public sealed record ModelPredictionDiagnostic(
     CatalogMatchDiagnostic Catalog,
     int NonzeroFeatures)
 {
-    public AdditionalSignalEvidence? AdditionalSignals { get; set; }
+    public AdditionalSignalEvidence? AdditionalSignals { get; init; }
 }

@@ -167,8 +167,8 @@ public sealed class ModelSnapshot : IDisposable
             { Method = normalizedMethod };
             if (diagnostics)
             {
-                noFeatures.Diagnostics = new(Features.Classes, [], null, cataloguePages!, 0);
-                noFeatures.Diagnostics.AdditionalSignals = additionalSignals?.AdditionalSignals;
+                noFeatures = noFeatures with { Diagnostics = new(Features.Classes, [], null, cataloguePages!, 0)
+                    { AdditionalSignals = additionalSignals?.AdditionalSignals } };
             }
             return noFeatures;
         }
@@ -177,8 +177,8 @@ public sealed class ModelSnapshot : IDisposable
         var hybrid = Hybrid is not null && (method == PredictionMethod.Hybrid || diagnostics)
             ? Hybrid.Rank(labels, scores, additionalSignals) : null;
         var hybridDiagnostic = diagnostics
-            ? new ModelPredictionDiagnostic(labels, scores, hybrid, cataloguePages!, features.Count(v => v != 0)) : null;
-        if (hybridDiagnostic is not null) hybridDiagnostic.AdditionalSignals = additionalSignals?.AdditionalSignals;
+            ? new ModelPredictionDiagnostic(labels, scores, hybrid, cataloguePages!, features.Count(v => v != 0))
+                { AdditionalSignals = additionalSignals?.AdditionalSignals } : null;
         // Ranking and acceptance below use the hybrid labels and scores, while the diagnostic
         // above keeps the raw SVM scores.
         if (method == PredictionMethod.Hybrid) { labels = hybrid!.Labels; scores = hybrid.Scores; }

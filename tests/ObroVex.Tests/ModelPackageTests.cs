@@ -99,6 +99,7 @@ public class ModelPackageTests
     {
         var pages = SamplePackage.Clear;
         var diagnostics = Model.PredictWithDiagnostics(ModelCatalogMatcher.Text(pages), true, Profile, PredictionMethod.Svm, pages).Diagnostics!;
+        var unmatched = Model.PredictWithDiagnostics("Hello there.", true, Profile, PredictionMethod.Svm, new Dictionary<int, string> { [1] = "Hello there." });
 
         Assert.Equal(3, diagnostics.SvmScores.Length);
         Assert.All(diagnostics.Hybrid.Features, f => Assert.Equal(27, f.Length));
@@ -106,6 +107,7 @@ public class ModelPackageTests
         Assert.Equal("accounts-payable", diagnostics.Catalog.Evidence.Candidates[0].Label);
         Assert.Equal(3, diagnostics.AdditionalSignals!.RuleDiagnostics!.Length);
         Assert.Contains(diagnostics.AdditionalSignals.Candidates, c => c.Label == "accounts-payable" && c.Support == 3.5);
+        Assert.Equal(("NO_USABLE_FEATURES", 3), (unmatched.Reason, unmatched.Diagnostics!.AdditionalSignals!.RuleDiagnostics!.Length));
     }
 
     [Fact]
