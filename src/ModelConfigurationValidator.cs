@@ -35,6 +35,10 @@ public static class ModelConfigurationValidator
 
 internal sealed class ModelPackageMetadata
 {
+    /// <summary>
+    /// Any package file is refused above this many bytes before it is read into memory, not only
+    /// the ONNX model.
+    /// </summary>
     internal const long MaximumFileLength = 512L * 1024 * 1024;
     internal ModelManifest Manifest { get; }
     internal string ManifestHash { get; }

@@ -6,11 +6,6 @@ namespace ObroVex;
 
 public sealed class ModelSnapshot : IDisposable
 {
-    /// <summary>
-    /// Any package file is refused above this many bytes before it is read into memory, not only
-    /// the ONNX model.
-    /// </summary>
-    private const long MainModelMaxBytes = 536870912L;
     private readonly InferenceSession session;
     private readonly Lazy<WorkProcessCatalogMatcher> workProcesses;
     private readonly ModelPackageMetadata metadata;
@@ -34,7 +29,7 @@ public sealed class ModelSnapshot : IDisposable
         foreach (var name in metadata.RequiredFiles)
         {
             var file = Path.Combine(folder, name);
-            if (new FileInfo(file).Length > MainModelMaxBytes) throw new InvalidDataException("MODEL_FILE_TOO_LARGE");
+            if (new FileInfo(file).Length > ModelPackageMetadata.MaximumFileLength) throw new InvalidDataException("MODEL_FILE_TOO_LARGE");
             var bytes = File.ReadAllBytes(file);
             // Each file is hashed from the bytes actually read, so the bytes checked are the same
             // bytes used below; the digest comparison ignores case.
@@ -155,9 +150,9 @@ public sealed class ModelSnapshot : IDisposable
             (pages is null || ModelCatalogMatcher.Text(pages) != text))
             throw new InvalidDataException("Hybrid inference requires physical pages matching the SVM text.");
         var features = Features.Transform(text);
-        var cataloguePages = diagnostics ? Hybrid?.Matcher.MatchWithDiagnostics(pages) : null;
-        var additionalSignals = Hybrid is not null && (method == PredictionMethod.Hybrid || diagnostics)
-            ? (diagnostics ? Hybrid.EnrichWithDiagnostics(cataloguePages!.Evidence, pages)
+        var catalogDiagnostic = diagnostics ? Hybrid?.Matcher.MatchWithDiagnostics(pages) : null;
+        var evidence = Hybrid is not null && (method == PredictionMethod.Hybrid || diagnostics)
+            ? (diagnostics ? Hybrid.EnrichWithDiagnostics(catalogDiagnostic!.Evidence, pages)
                 : Hybrid.Enrich(Hybrid.Matcher.Match(pages), pages))
             : null;
         // An all-zero vector has no usable terms; it returns Unmatched without running the model.
@@ -167,18 +162,18 @@ public sealed class ModelSnapshot : IDisposable
             { Method = normalizedMethod };
             if (diagnostics)
             {
-                noFeatures = noFeatures with { Diagnostics = new(Features.Classes, [], null, cataloguePages!, 0)
-                    { AdditionalSignals = additionalSignals?.AdditionalSignals } };
+                noFeatures = noFeatures with { Diagnostics = new(Features.Classes, [], null, catalogDiagnostic!, 0)
+                    { AdditionalSignals = evidence?.AdditionalSignals } };
             }
             return noFeatures;
         }
         var scores = Scores(features);
         var labels = Features.Classes;
         var hybrid = Hybrid is not null && (method == PredictionMethod.Hybrid || diagnostics)
-            ? Hybrid.Rank(labels, scores, additionalSignals) : null;
+            ? Hybrid.Rank(labels, scores, evidence) : null;
         var hybridDiagnostic = diagnostics
-            ? new ModelPredictionDiagnostic(labels, scores, hybrid, cataloguePages!, features.Count(v => v != 0))
-                { AdditionalSignals = additionalSignals?.AdditionalSignals } : null;
+            ? new ModelPredictionDiagnostic(labels, scores, hybrid, catalogDiagnostic!, features.Count(v => v != 0))
+                { AdditionalSignals = evidence?.AdditionalSignals } : null;
         // Ranking and acceptance below use the hybrid labels and scores, while the diagnostic
         // above keeps the raw SVM scores.
         if (method == PredictionMethod.Hybrid) { labels = hybrid!.Labels; scores = hybrid.Scores; }
