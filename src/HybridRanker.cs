@@ -48,7 +48,7 @@ public sealed class HybridRanker
             parameters.Algorithm != (enabled ? SignalsAlgorithm : Algorithm) ||
             parameters.AdditionalSignalsSha256 != Signals?.ConfigurationHash ||
             parameters.AdditionalSignalsMode != Signals?.Mode ||
-            parameters.CatalogAlgorithm != "octobox-catalog-content-v1" || parameters.CatalogSha256 != Matcher.CatalogHash ||
+            parameters.CatalogAlgorithm != ModelCatalogMatcher.Algorithm || parameters.CatalogSha256 != Matcher.CatalogHash ||
             !parameters.Classes.SequenceEqual(Matcher.Labels) || !parameters.Features.SequenceEqual(expectedFeatures) ||
             !double.IsFinite(parameters.Intercept) || new[] { parameters.Mean, parameters.Scale, parameters.Coef }.Any(a => a.Length != expectedFeatures.Length || a.Any(v => !double.IsFinite(v))) ||
             parameters.Scale.Any(s => s <= 0) || !svmClasses.ToHashSet(StringComparer.Ordinal).SetEquals(parameters.Counts.Keys) ||
@@ -75,7 +75,7 @@ public sealed class HybridRanker
             evidence.Candidates.Any(v => v.Rank < 1 || !double.IsFinite(v.Raw) || v.Raw < 0 || v.Positive < 0 || v.Unique < 0 || v.Content < 0) || !double.IsFinite(evidence.Margin))
             throw new InvalidDataException("INVALID_CATALOG_EVIDENCE");
         var addEvidence = evidence.AdditionalSignals;
-        if (Signals is not null && (addEvidence?.Algorithm != "local-nfkc-signals-v1" || addEvidence.ConfigurationSha256 != Signals.ConfigurationHash || addEvidence.Mode != Signals.Mode))
+        if (Signals is not null && (addEvidence?.Algorithm != AdditionalSignals.Algorithm || addEvidence.ConfigurationSha256 != Signals.ConfigurationHash || addEvidence.Mode != Signals.Mode))
             throw new InvalidDataException("ADDITIONAL_SIGNALS_EVIDENCE_MISMATCH");
         var additionalSignals = addEvidence?.Candidates.ToDictionary(c => c.Label, StringComparer.Ordinal) ?? new Dictionary<string, AdditionalSignalCandidate>();
         if (additionalSignals.Keys.Any(k => !parameters.Classes.Contains(k, StringComparer.Ordinal)) ||
@@ -90,7 +90,7 @@ public sealed class HybridRanker
         // Ties in the SVM order break by original index, so the ordering is deterministic. maxRaw
         // is floored at 1e-12 so the relative raw feature never divides by zero when there are no
         // candidates or all raw scores are 0.
-        double topScore = scores[svmOrder[0]], topGap = topScore - scores[svmOrder[1]], maxRaw = Math.Max(0.000000000001, evidence.Candidates.Select(v => v.Raw).DefaultIfEmpty(0).Max());
+        double topScore = scores[svmOrder[0]], topGap = topScore - scores[svmOrder[1]], maxRaw = Math.Max(1e-12, evidence.Candidates.Select(v => v.Raw).DefaultIfEmpty(0).Max());
         bool topAgree = evidence.Candidates.FirstOrDefault()?.Label == svmClasses[svmOrder[0]];
         var values = new List<double[]>();
         var scoresOut = new List<double>();
