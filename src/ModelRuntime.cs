@@ -14,15 +14,15 @@ public sealed class ModelCatalogMatcher
     public ModelCatalogMatcher(byte[] bytes)
     {
         CatalogHash=ModelJson.Hash(bytes);
-        var snapshot=JsonSerializer.Deserialize<SelectionListCatalog>(bytes,ModelJson.Options)??throw new InvalidDataException("INVALID_MATCHING_CATALOG");
-        var errors=SelectionListCatalogLoader.Validate(snapshot);
+        var catalog=JsonSerializer.Deserialize<SelectionListCatalog>(bytes,ModelJson.Options)??throw new InvalidDataException("INVALID_MATCHING_CATALOG");
+        var errors=SelectionListCatalogLoader.Validate(catalog);
         if(errors.Count>0)throw new InvalidDataException("Invalid matching catalog: "+string.Join("; ",errors));
         // A catalog that passes validation is still refused unless at least one process carries
         // positive signals.
-        if(!snapshot.Processes.Any(p=>p.Enrichment.PositiveSignals.Count>0))throw new InvalidDataException("The matching catalog must contain enriched positive matching signals.");
+        if(!catalog.Processes.Any(p=>p.Enrichment.PositiveSignals.Count>0))throw new InvalidDataException("The matching catalog must contain enriched positive matching signals.");
         // Labels are sorted ordinally so their order is the same on every culture.
-        Labels=snapshot.Processes.Select(p=>p.ProcessKey).Order(StringComparer.Ordinal).ToArray();
-        matcher=new(snapshot,null);
+        Labels=catalog.Processes.Select(p=>p.ProcessKey).Order(StringComparer.Ordinal).ToArray();
+        matcher=new(catalog,null);
     }
     public CatalogEvidence Match(IReadOnlyDictionary<int,string> pages)=>ToEvidence(MatchCore(pages));
     public CatalogMatchDiagnostic MatchWithDiagnostics(IReadOnlyDictionary<int,string> pages)

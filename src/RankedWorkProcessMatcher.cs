@@ -97,11 +97,11 @@ public sealed class RankedWorkProcessMatcher {
   if(pages.Keys.Any(p=>p<1))throw new InvalidDataException("INVALID_PHYSICAL_PAGE_NUMBER");
   if(parentKey is null||!parents.TryGetValue(parentKey,out var legal))return Result("InsufficientEvidence","NO_MAIN_PROCESS");
   if(legal.Length==0||parentRules[parentKey].Length==0)return Result("NotConfigured","NO_WORK_PROCESS_RULES");
-  var children=legal.Select(c=>c.SubprocessKey).ToHashSet(StringComparer.Ordinal);var hits=new List<Hit>();var out_=new List<WorkProcessRuleEvidence>();
+  var children=legal.Select(c=>c.SubprocessKey).ToHashSet(StringComparer.Ordinal);var hits=new List<Hit>();var excludedEvidence=new List<WorkProcessRuleEvidence>();
   // Pages are read in ascending page order, each split into passages at sentence ends, blank lines
   // or form feeds. A null page reads as empty. A timeout in any rule makes the whole result
   // InsufficientEvidence, not a partial ranking.
-  try{foreach(var page in pages.OrderBy(p=>p.Key))foreach(var raw in Boundaries.Split(page.Value??"")){var passage=Normalize(raw);if(passage.Length==0)continue;foreach(var r in parentRules[parentKey]){if(!r.Pattern.IsMatch(passage))continue;var excluded=r.Exclusions.Any(rx=>rx.IsMatch(passage));foreach(var key in r.Rule.WorkProcessKeys.Where(children.Contains)){if(excluded)out_.Add(new(r.Ref,key,r.FamilyRef,page.Key,0,"PASSAGE_EXCLUDED"));else hits.Add(new(r,key,page.Key));}}}}catch(RegexMatchTimeoutException){return Result("InsufficientEvidence","RULE_TIMEOUT");}
+  try{foreach(var page in pages.OrderBy(p=>p.Key))foreach(var raw in Boundaries.Split(page.Value??"")){var passage=Normalize(raw);if(passage.Length==0)continue;foreach(var r in parentRules[parentKey]){if(!r.Pattern.IsMatch(passage))continue;var excluded=r.Exclusions.Any(rx=>rx.IsMatch(passage));foreach(var key in r.Rule.WorkProcessKeys.Where(children.Contains)){if(excluded)excludedEvidence.Add(new(r.Ref,key,r.FamilyRef,page.Key,0,"PASSAGE_EXCLUDED"));else hits.Add(new(r,key,page.Key));}}}}catch(RegexMatchTimeoutException){return Result("InsufficientEvidence","RULE_TIMEOUT");}
   // Within one subprocess and rule family only one hit counts: the largest absolute weight, then
   // the positive one, then the earliest page, then the lowest rule id. Repeating a phrase
   // therefore adds nothing.
@@ -109,7 +109,7 @@ public sealed class RankedWorkProcessMatcher {
   // Only subprocesses with at least one hit are ranked. Score is the sum of family-deduplicated
   // weights, with ties broken by ordinal key.
   var ranked=legal.Where(c=>hits.Any(h=>h.Key==c.SubprocessKey)).Select(c=>{var h=counted.Where(x=>x.Key==c.SubprocessKey).ToArray();return new RankedWorkProcessCandidate(c.SubprocessKey,c.SourceRecordId??"",c.Name,h.Sum(x=>x.Rule.Weight),h.Any(x=>x.Rule.Weight==3));}).OrderByDescending(c=>c.Score).ThenBy(c=>c.Key,StringComparer.Ordinal).ToArray();
-  var evidence=out_.Distinct().Concat(hits.DistinctBy(h=>(h.Rule.Ref,h.Key,h.Page)).Select(h=>new WorkProcessRuleEvidence(h.Rule.Ref,h.Key,h.Rule.FamilyRef,h.Page,counted.Contains(h)?h.Rule.Weight:0,counted.Contains(h)?"COUNTED":"FAMILY_DEDUPLICATED"))).OrderBy(e=>e.WorkProcessKey,StringComparer.Ordinal).ThenBy(e=>e.Page).ThenBy(e=>e.RuleRef,StringComparer.Ordinal).ToArray();
+  var evidence=excludedEvidence.Distinct().Concat(hits.DistinctBy(h=>(h.Rule.Ref,h.Key,h.Page)).Select(h=>new WorkProcessRuleEvidence(h.Rule.Ref,h.Key,h.Rule.FamilyRef,h.Page,counted.Contains(h)?h.Rule.Weight:0,counted.Contains(h)?"COUNTED":"FAMILY_DEDUPLICATED"))).OrderBy(e=>e.WorkProcessKey,StringComparer.Ordinal).ThenBy(e=>e.Page).ThenBy(e=>e.RuleRef,StringComparer.Ordinal).ToArray();
   if(ranked.Length==0)return Result("InsufficientEvidence","NO_EVIDENCE") with{Evidence=evidence};
   // Margin is measured against the runner-up's score floored at zero, so a negative second score
   // never widens it. Scores 5 and -2 give margin 5; scores 5 and 3 give 2.
